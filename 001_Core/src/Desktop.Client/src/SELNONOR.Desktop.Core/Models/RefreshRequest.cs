@@ -1,0 +1,3 @@
+namespace SELNONOR.Desktop.Core.Models;
+
+public sealed record RefreshRequest(string RefreshToken);
