@@ -113,7 +113,7 @@ public sealed class OfflineCredentials
 
     private UserRow? Row(string userKey)
     {
-        return _db.Run(cn =>
+        return _db.Run<UserRow?>(cn =>
         {
             using var cmd = cn.CreateCommand();
             cmd.CommandText = """
