@@ -48,6 +48,9 @@ public sealed class LocalSaleRow
 
     public DateTime? RefundedLocal { get; init; }
 
+    /// <summary>Entièrement reprise sur ce poste.</summary>
+    public bool IsRefunded => RefundedLocal is not null;
+
     public string? RefundReason { get; init; }
 
     public string? RefundMethod { get; init; }
@@ -401,7 +404,7 @@ public sealed class RefundService
             return new RefundOutcome(true, message + notPrinted, local, false);
         }
 
-        if (replay.Status == ReplayStatus.Pending && replay.Error == "HTTP 401")
+        if (replay.Status == ReplayStatus.Retry && replay.Error == "HTTP 401")
         {
             // Jeton périmé : le retour n'est PAS perdu, il attend sa reprise.
             return new RefundOutcome(false,

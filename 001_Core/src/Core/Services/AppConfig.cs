@@ -19,10 +19,9 @@ public sealed class AppConfig
     /// <summary>Flux Velopack des mises à jour ; vide sur un poste de développement.</summary>
     public string? UpdateFeedUrl { get; set; }
 
-    public static AppConfig Load(string? file = null)
+    public static AppConfig Load()
     {
-        file ??= Path.Combine(AppContext.BaseDirectory, FileName);
-        var config = File.Exists(file) ? Json.Read<AppConfig>(File.ReadAllText(file)) ?? new AppConfig() : new AppConfig();
+        var config = ReadSettings<AppConfig>();
 
         var fromEnv = Environment.GetEnvironmentVariable(ProductInfo.EnvPrefix + "_API_BASE_URL");
         if (!string.IsNullOrWhiteSpace(fromEnv))
@@ -31,5 +30,12 @@ public sealed class AppConfig
             config.ApiBaseUrl = ProductInfo.DefaultApiBaseUrl;
         config.ApiBaseUrl = config.ApiBaseUrl.Trim().TrimEnd('/');
         return config;
+    }
+
+    /// <summary>Lit appsettings.json à côté du programme ; les valeurs par défaut quand il manque.</summary>
+    public static T ReadSettings<T>() where T : new()
+    {
+        var file = Path.Combine(AppContext.BaseDirectory, FileName);
+        return File.Exists(file) ? Json.Read<T>(File.ReadAllText(file)) ?? new T() : new T();
     }
 }

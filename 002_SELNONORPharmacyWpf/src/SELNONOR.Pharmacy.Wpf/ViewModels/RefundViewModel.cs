@@ -525,7 +525,7 @@ public sealed class RefundViewModel : ObservableObject
         }
         catch (Exception)
         {
-            result = new PharmacyApi.ReturnPreviewResult(null, "erreur inattendue");
+            result = new PharmacyApi.ReturnPreviewResult(null, "erreur inattendue", null);
         }
 
         // Autre vente choisie entre-temps : réponse périmée, ignorée.
@@ -708,16 +708,16 @@ public sealed class RefundViewModel : ObservableObject
     private static CreditNoteData BuildCreditNote(LocalSaleRow row, LocalReturnRow r)
     {
         return new CreditNoteData(
-            Number: r.Number,
-            CreatedLocal: r.CreatedLocal,
+            CreditNoteNumber: r.Number,
+            LocalTime: r.CreatedLocal,
             Seller: r.Seller,
-            SaleTicket: row.TicketNumber,
-            SaleServerNumber: row.ServerNumber,
-            SaleDate: row.CreatedLocal,
+            TicketNumber: row.TicketNumber,
+            ServerNumber: row.ServerNumber,
+            SaleLocalTime: row.CreatedLocal,
             Lines: r.Lines.Select(l => new CounterSaleLine(l.MedicationId, l.Name, l.Quantity, l.UnitRefund, 1)).ToList(),
-            Amount: r.Amount,
+            RefundAmount: r.Amount,
             CreditAmount: r.CreditAmount,
-            PaymentLabel: LocalSaleRow.PaymentLabelFor(r.Method),
+            RefundMethodLabel: LocalSaleRow.PaymentLabelFor(r.Method),
             Reason: r.Reason,
             CompletesSale: r.CompletesSale);
     }

@@ -120,8 +120,8 @@ public sealed class ShellViewModel : ObservableObject
         ConnectionText = _s.Sync.State switch
         {
             ConnectionState.Online => "En ligne",
-            ConnectionState.OfficineUnreachable => "Serveur Pharméo indisponible, la vente continue",
-            ConnectionState.Offline => "Pas d'Internet, la vente continue",
+            ConnectionState.ServerDown => "Serveur Pharméo indisponible, la vente continue",
+            ConnectionState.NoInternet => "Pas d'Internet, la vente continue",
             _ => "Connexion…",
         };
         StaleText = _s.Sync.HasStalePending

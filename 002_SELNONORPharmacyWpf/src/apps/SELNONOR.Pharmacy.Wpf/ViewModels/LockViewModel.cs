@@ -210,9 +210,9 @@ public sealed class LockViewModel : ObservableObject
         NetworkText = _sync.State switch
         {
             ConnectionState.Online => "",
-            ConnectionState.ServerUnreachable =>
+            ConnectionState.ServerDown =>
                 "Le serveur Pharméo ne répond pas. Vous pouvez vous connecter et vendre.",
-            ConnectionState.Offline => "Pas d'Internet. Vous pouvez vous connecter et vendre.",
+            ConnectionState.NoInternet => "Pas d'Internet. Vous pouvez vous connecter et vendre.",
             _ => ""
         };
     }

@@ -188,11 +188,11 @@ public sealed class SyncViewModel : ObservableObject
 
         var (title, detail) = _sync.State switch
         {
-            ConnectionState.Ok => ("En ligne.", last),
+            ConnectionState.Online => ("En ligne.", last),
             ConnectionState.ServerDown => (
                 "Le serveur Pharméo ne répond pas.",
                 "Rien à faire de votre côté\u00A0: les ventes sont gardées sur ce poste. " + last),
-            ConnectionState.Offline => (
+            ConnectionState.NoInternet => (
                 "Pas d'Internet. La vente continue.",
                 "Les ventes partiront toutes seules au retour de la connexion. " + last),
             _ => ("Vérification de la connexion…", last),
