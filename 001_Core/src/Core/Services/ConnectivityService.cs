@@ -71,24 +71,20 @@ public sealed class ConnectivityService : IDisposable
 
     private async Task<ConnectionState> ProbeStateAsync()
     {
-        if (!NetworkInterface.GetIsNetworkAvailable())
-            return ConnectionState.NoInternet;
         try
         {
             using var response = await _http.GetAsync("api/health");
             return response.IsSuccessStatusCode ? ConnectionState.Online : ConnectionState.ServerDown;
         }
-        catch (HttpRequestException ex) when (ex.InnerException is SocketException
-                                              {
-                                                  SocketErrorCode: SocketError.HostNotFound or SocketError.TryAgain
-                                                      or SocketError.NetworkUnreachable or SocketError.NetworkDown
-                                              })
+        catch (Exception ex)
         {
-            return ConnectionState.NoInternet;
-        }
-        catch (Exception)
-        {
-            return ConnectionState.ServerDown;
+            // Sans réseau, ou sans résolution du nom du serveur : c'est la connexion du poste.
+            var local = !NetworkInterface.GetIsNetworkAvailable() || ex.InnerException is SocketException
+            {
+                SocketErrorCode: SocketError.HostNotFound or SocketError.TryAgain
+                    or SocketError.NetworkUnreachable or SocketError.NetworkDown
+            };
+            return local ? ConnectionState.NoInternet : ConnectionState.ServerDown;
         }
     }
 
