@@ -120,5 +120,7 @@ public partial class App : Application
         var shell = new ShellViewModel(_services);
         shell.LoggedOut += ShowStart;
         _window.Content = shell;
+        // La synchronisation du démarrage a pu tourner sans jeton : la relancer une fois la session ouverte.
+        _ = _services.Sync.SyncAsync();
     }
 }
