@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Threading;
 
 namespace SELNONOR.Pharmacy.Wpf.Views;
 
@@ -15,5 +16,11 @@ public partial class CounterView : UserControl
     private void OnLoaded(object sender, RoutedEventArgs e)
     {
         SearchBox.Focus();
+    }
+
+    // Après un clic, le focus resterait sur le bouton : le scan suivant serait perdu et son Entrée le presserait.
+    private void OnButtonClick(object sender, RoutedEventArgs e)
+    {
+        Dispatcher.BeginInvoke(DispatcherPriority.Input, new Action(() => SearchBox.Focus()));
     }
 }
