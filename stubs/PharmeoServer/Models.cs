@@ -118,7 +118,7 @@ public sealed record DashboardMetrics(
     int PeriodDays, int SalesCount, decimal Revenue, decimal RevenueExclVat, decimal AverageBasket, decimal ItemsPerSale,
     decimal EstimatedMargin, decimal MarginRate, TopProduct[] TopByRevenue);
 
-public sealed record ExpiryBucket(string Code, string Label, int BatchCount, int TotalUnits, decimal ImmobilizedValue);
+public sealed record ExpiryBucket(string Code, int BatchCount, int TotalUnits, decimal ImmobilizedValue);
 
 public sealed record ExpiringBatch(
     Guid BatchId, Guid MedicationId, string MedicationName, string Dosage, string Inn, string LotNumber, DateTime ExpiresOn,

@@ -8,10 +8,7 @@ public sealed class PharmacyStore
 {
     private static readonly string[] PaymentMethods = ["Cash", "OrangeMoney", "Wave", "Card", "Credit"];
 
-    private static readonly (string Code, string Label)[] BucketLabels =
-    [
-        ("Expired", "Périmés"), ("Days30", "Sous 30 jours"), ("Days60", "31 à 60 jours"), ("Days90", "61 à 90 jours"), ("Beyond", "Au-delà de 90 jours"),
-    ];
+    private static readonly string[] BucketCodes = ["Expired", "Days30", "Days60", "Days90", "Beyond"];
 
     private readonly object _gate = new();
     private readonly TimeProvider _clock;
@@ -187,10 +184,10 @@ public sealed class PharmacyStore
                 }))
                 .OrderBy(r => r.DaysToExpiry)
                 .ToArray();
-            var buckets = BucketLabels.Select(b =>
+            var buckets = BucketCodes.Select(code =>
             {
-                var inside = rows.Where(r => r.BucketCode == b.Code).ToList();
-                return new ExpiryBucket(b.Code, b.Label, inside.Count, inside.Sum(r => r.OnHandQuantity), inside.Sum(r => r.ImmobilizedValue));
+                var inside = rows.Where(r => r.BucketCode == code).ToList();
+                return new ExpiryBucket(code, inside.Count, inside.Sum(r => r.OnHandQuantity), inside.Sum(r => r.ImmobilizedValue));
             }).ToArray();
             return new ExpiryInsights(now, buckets, rows);
         }

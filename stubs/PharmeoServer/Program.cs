@@ -16,7 +16,7 @@ public static class ServerApp
     public const string CreatePermission = "pharmacy.sales.create";
     public const string RefundPermission = "pharmacy.sales.refund";
 
-    /// <summary>Options: --Pharmeo:DataFile, --Pharmeo:ReturnWindowDays, --Pharmeo:AccessTokenMinutes, plus the usual --urls.</summary>
+    /// <summary>Options: the usual --urls.</summary>
     public static WebApplication Build(string[] args) => Build(args, TimeProvider.System);
 
     public static WebApplication Build(string[] args, TimeProvider clock)
@@ -25,17 +25,8 @@ public static class ServerApp
         builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
         builder.Services.ConfigureHttpJsonOptions(o => o.SerializerOptions.Converters.Add(new JsonStringEnumConverter()));
 
-        var config = builder.Configuration;
-        var data = SeedData.Load(config["Pharmeo:DataFile"] ?? Path.Combine(AppContext.BaseDirectory, DataFileName),
+        var data = SeedData.Load(Path.Combine(AppContext.BaseDirectory, DataFileName),
             DateOnly.FromDateTime(clock.GetUtcNow().UtcDateTime));
-        if (int.TryParse(config["Pharmeo:ReturnWindowDays"], out var window))
-        {
-            data.ReturnWindowDays = window;
-        }
-        if (int.TryParse(config["Pharmeo:AccessTokenMinutes"], out var minutes))
-        {
-            data.AccessTokenMinutes = minutes;
-        }
         var store = new PharmacyStore(data, clock);
         builder.Services.AddSingleton(store);
 
@@ -66,7 +57,7 @@ public static class ServerApp
             }
         });
 
-        app.MapMethods("api/health", ["GET", "HEAD"], () => Results.Ok(new { status = "ok" }));
+        app.MapGet("api/health", () => Results.Ok(new { status = "ok" }));
         app.MapPost("api/auth/login", (LoginBody body) => store.Login(body));
         app.MapPost("api/auth/refresh", (RefreshBody body) => store.Refresh(body.RefreshToken));
 
