@@ -17,10 +17,9 @@ public static class ServerApp
     public const string RefundPermission = "pharmacy.sales.refund";
 
     /// <summary>Options: the usual --urls.</summary>
-    public static WebApplication Build(string[] args) => Build(args, TimeProvider.System);
-
-    public static WebApplication Build(string[] args, TimeProvider clock)
+    public static WebApplication Build(string[] args)
     {
+        var clock = TimeProvider.System;
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ContentRootPath = AppContext.BaseDirectory });
         builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
         builder.Services.ConfigureHttpJsonOptions(o => o.SerializerOptions.Converters.Add(new JsonStringEnumConverter()));
@@ -28,7 +27,6 @@ public static class ServerApp
         var data = SeedData.Load(Path.Combine(AppContext.BaseDirectory, DataFileName),
             DateOnly.FromDateTime(clock.GetUtcNow().UtcDateTime));
         var store = new PharmacyStore(data, clock);
-        builder.Services.AddSingleton(store);
 
         var app = builder.Build();
         app.Use(async (ctx, next) =>

@@ -82,9 +82,7 @@ public sealed class ApiClient
     {
         if (code is >= 200 and < 300)
             return new ReplayResult(ReplayStatus.Sent, null);
-        if (code == 401)
-            return new ReplayResult(ReplayStatus.Retry, "HTTP 401");
-        if (code is 408 or 429 or >= 500)
+        if (code is 401 or 408 or 429 or >= 500)
             return new ReplayResult(ReplayStatus.Retry, $"HTTP {code}");
 
         var message = ServerMessage(body);
