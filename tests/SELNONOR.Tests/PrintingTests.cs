@@ -79,5 +79,9 @@ public sealed class PrintingTests
         Assert.True(bytes.AsSpan().IndexOf(store) > 0);
         Assert.True(bytes.AsSpan().IndexOf(new byte[] { 0x1D, 0x28, 0x6B, 0x03, 0x00, 0x31, 0x51, 0x30 }) > 0);
         Assert.Equal(new byte[] { 0x1D, 0x56, 0x42, 0x00, 0x1B, 0x70, 0x00, 0x19, 0xFA }, bytes[^9..]);
+
+        // The ESC t table typed in the encoding field falls back to 858 instead of failing the build.
+        var mistyped = new PosPrinter(new SELNONOR.Desktop.Core.Printing.PrinterSettings { Name = "TM-T20", Encoding = 19 });
+        Assert.Equal(0xD5, mistyped.BuildEscPos([new PrintLine("€")], cut: false, drawer: false)[14]);
     }
 }

@@ -25,7 +25,7 @@ public sealed class PosPrinter
         _settings = settings;
         // Pages de code demandées par les réglages (858 par défaut).
         Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-        try { _encoding = Encoding.GetEncoding(settings.Encoding); } catch (ArgumentException) { _encoding = Encoding.GetEncoding(858); }
+        try { _encoding = Encoding.GetEncoding(settings.Encoding); } catch (Exception ex) when (ex is ArgumentException or NotSupportedException) { _encoding = Encoding.GetEncoding(858); }
     }
 
     public PrinterSettings Settings => _settings;
