@@ -84,7 +84,7 @@ public sealed class AuthService
                 return false;
 
             _session.Set(response, _session.UserKey);
-            _offline.UpdateSession(_session.UserKey, response);
+            _offline.UpdateSession(_session.UserKey, response with { RefreshToken = _session.RefreshToken });
             IsOfflineSession = false;
             return true;
         }
