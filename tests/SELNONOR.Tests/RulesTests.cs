@@ -1,3 +1,4 @@
+using SELNONOR.Desktop.Core.Services;
 using SELNONOR.Pharmacy.Wpf.Models;
 using SELNONOR.Pharmacy.Wpf.Services;
 using SELNONOR.Pharmacy.Wpf.ViewModels;
@@ -35,6 +36,26 @@ public sealed class RulesTests
         var taxed = new MedicationItem { SellPrice = 60.17m, VatRate = 0.18m };
         Assert.Equal(71m, new CounterCartLine(taxed).UnitPrice);
         Assert.Equal(0m, new CounterCartLine(taxed).AmoShare);
+
+        // A scanned EAN shared by a withdrawn reference and the one still sold adds the latter; a newer
+        // catalogue that reprices the cart while typing a search refreshes the total on screen.
+        using var h = new Harness();
+        var withdrawn = Doliprane();
+        (withdrawn.Id, withdrawn.IsActive, withdrawn.EanCode, withdrawn.OnHandQuantity) = (Guid.NewGuid(), false, "3400900000011", 5);
+        var sold = Doliprane();
+        (sold.EanCode, sold.OnHandQuantity) = ("3400900000011", 5);
+        var cache = new OfflineCache(h.Db);
+        cache.Save(PharmacyApi.CatalogKey, new[] { withdrawn, sold });
+        var counter = new CounterViewModel(h.Api, h.Counter, h.Sync, h.Toast, new ReceiptPrinter(new PrinterSettings()), h.Session);
+        counter.Search = "3400900000011";
+        counter.AddFirstCommand.Execute(null);
+        Assert.Equal(Seed.Doliprane, Assert.Single(counter.Cart).Medication.Id);
+        var changed = new List<string?>();
+        counter.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
+        sold.SellPrice = 60m;
+        cache.Save(PharmacyApi.CatalogKey, new[] { withdrawn, sold });
+        counter.Search = "Dol";
+        Assert.Contains(nameof(CounterViewModel.Total), changed);
     }
 
     [Fact]

@@ -473,6 +473,7 @@ public sealed class CounterViewModel : ObservableObject
             if (byId.TryGetValue(line.Medication.Id, out var fresh)) line.Rebind(fresh);
         }
 
+        RefreshTotals();
         UpdateCatalogNote();
     }
 
@@ -507,7 +508,7 @@ public sealed class CounterViewModel : ObservableObject
 
         // A barcode scanner types the EAN and presses Enter: add the exact EAN match.
         var exactEan = term.Length >= 4
-            ? _catalog.FirstOrDefault(m => string.Equals(m.EanCode, term, StringComparison.OrdinalIgnoreCase))
+            ? _catalog.FirstOrDefault(m => m.IsActive && string.Equals(m.EanCode, term, StringComparison.OrdinalIgnoreCase))
             : null;
         var match = exactEan ?? Results.FirstOrDefault();
         if (match is null)
