@@ -19,8 +19,10 @@ public partial class CounterView : UserControl
     }
 
     // Après un clic, le focus resterait sur le bouton : le scan suivant serait perdu et son Entrée le presserait.
+    // Sauf le bouton d'une liste déroulante : lui ôter le focus refermerait la liste aussitôt ouverte.
     private void OnButtonClick(object sender, RoutedEventArgs e)
     {
+        if (e.OriginalSource is FrameworkElement { TemplatedParent: ComboBox }) return;
         Dispatcher.BeginInvoke(DispatcherPriority.Input, new Action(() => SearchBox.Focus()));
     }
 }
