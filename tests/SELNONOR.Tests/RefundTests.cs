@@ -61,21 +61,23 @@ public sealed class RefundTests
 
         // A stale token: the server answers 401 and the request waits on the post.
         h.Session.Set(new LoginResponse("stale", null, null, Seller, "PLATEAU01", ["pharmacy.sales.refund"]), "titulaire");
-        var choice = new ReturnChoice(Seed.Advil, "Advil", 1, 71m);
-        var waiting = await h.Refunds.ReturnAsync(row, [choice], "Erreur de délivrance", CounterPaymentMethod.Cash, Seller, 71m);
+        ReturnChoice[] all = [new(Seed.Doliprane, "Doliprane", 16, 50m), new(Seed.Advil, "Advil", 2, 71m)];
+        var waiting = await h.Refunds.ReturnAsync(row, all, "Erreur de délivrance", CounterPaymentMethod.Cash, Seller, 942m);
         Assert.False(waiting.Done);
         Assert.True(waiting.Pending);
         var pending = h.Refunds.GetPending(row)!;
-        var refused = await h.Refunds.ReturnAsync(row, [choice], "Autre", CounterPaymentMethod.Cash, Seller, 71m);
+        var refused = await h.Refunds.ReturnAsync(row, all, "Autre", CounterPaymentMethod.Cash, Seller, 942m);
         Assert.True(refused.Pending && !refused.Done);
 
         // The server did take that request after all; resending it must not return twice.
         await h.Auth.LoginAsync("titulaire", "Titulaire#2025");
         var (taken, first) = await h.Api.ReturnSaleAsync(row.ServerSaleId!.Value, pending.BodyJson, pending.IdempotencyKey);
         Assert.Equal(SELNONOR.Desktop.Core.Services.ReplayStatus.Sent, taken.Status);
+        h.Refunds.MarkRefundedElsewhere(row);   // the screen sees the sale refunded on the server
         var resent = await h.Refunds.ResendPendingAsync(row, Seller);
         Assert.True(resent.Done, resent.Message);
         Assert.Equal(first!.Number, resent.Return!.Number);
+        Assert.Equal(first.Number, h.Journal.Recent().Single().CreditNoteNumber);
         Assert.Null(h.Refunds.GetPending(row));
         Assert.Single((await h.Refunds.PreviewAsync(row)).Preview!.Returns);
     }

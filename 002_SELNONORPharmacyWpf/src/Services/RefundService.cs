@@ -495,7 +495,10 @@ public sealed class RefundService
             display.Lines, created.CompletesSale);
     }
 
-    /// <summary>Cette vente a été reprise ailleurs (application web ou autre poste).</summary>
+    /// <summary>
+    /// Cette vente a été reprise ailleurs (application web ou autre poste). Pas tant qu'une
+    /// demande de ce poste attend sa réponse : c'est peut-être elle que le serveur a prise.
+    /// </summary>
     public void MarkRefundedElsewhere(LocalSaleRow row)
     {
         try
@@ -506,7 +509,8 @@ public sealed class RefundService
                 cmd.CommandText =
                     """
                     UPDATE local_sale SET refunded_utc = $u, refund_reason = $r
-                    WHERE id = $id AND refunded_utc IS NULL;
+                    WHERE id = $id AND refunded_utc IS NULL
+                      AND NOT EXISTS (SELECT 1 FROM return_pending WHERE sale_id = $id);
                     """;
                 cmd.Parameters.AddWithValue("$u", DateTime.UtcNow.ToString("O", CultureInfo.InvariantCulture));
                 cmd.Parameters.AddWithValue("$r", "Reprise hors de ce poste (application web ou autre poste).");
