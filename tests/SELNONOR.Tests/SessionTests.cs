@@ -1,5 +1,8 @@
 using System.Net.Http;
+using System.Reflection;
 using SELNONOR.Desktop.Core.Services;
+using SELNONOR.Pharmacy.Wpf.Services;
+using SELNONOR.Pharmacy.Wpf.ViewModels;
 
 namespace SELNONOR.Tests;
 
@@ -29,6 +32,10 @@ public sealed class SessionTests
         h.Auth.Logout();
         Assert.False(h.Session.IsAuthenticated);
         Assert.False(await h.Auth.RefreshAsync());
+
+        // «Mot de passe» leaves the lock screen for good: it no longer listens to the sync.
+        new LockViewModel(h.Auth, h.Sync, h.Toast).PasswordCommand.Execute(null);
+        Assert.Null(typeof(SyncService).GetField("Changed", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(h.Sync));
     }
 
     [Fact]

@@ -55,7 +55,11 @@ public sealed class LockViewModel : ObservableObject
         {
             if (Pin.Length > 0) Pin = Pin[..^1];
         });
-        PasswordCommand = new RelayCommand(_ => PasswordRequested?.Invoke());
+        PasswordCommand = new RelayCommand(_ =>
+        {
+            _sync.Changed -= OnSyncChanged;
+            PasswordRequested?.Invoke();
+        });
         _sync.Changed += OnSyncChanged;
         UpdateNetwork();
         if (Sellers.Count == 1) Select(Sellers[0]);
