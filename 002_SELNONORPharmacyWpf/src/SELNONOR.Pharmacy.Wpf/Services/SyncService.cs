@@ -126,6 +126,7 @@ public sealed class SyncService
             {
                 _outbox.Remove(op.Id);
                 sent++;
+                _sessionWarned = false;     // the session works again: warn when it next expires
             }
             else if (result.Status == ReplayStatus.Rejected)
             {
