@@ -38,15 +38,16 @@ public static class LegacyOutboxImport
           ins.Transaction = tx;
           ins.CommandText = """
             INSERT OR IGNORE INTO outbox
-                (id, idempotency_key, method, path, json_body, label, created_utc, attempts, last_error, status)
-            VALUES ($id, $k, $m, $p, $b, $l, $c, $a, $e, $s);
+                (id, idempotency_key, method, path, json_body, label, amount, created_utc, attempts, last_error, status)
+            VALUES ($id, $k, $m, $p, $b, $l, $am, $c, $a, $e, $s);
             """;
           ins.Parameters.AddWithValue("$id", op.Id);
           ins.Parameters.AddWithValue("$k", string.IsNullOrWhiteSpace(op.IdempotencyKey) ? op.Id : op.IdempotencyKey);
           ins.Parameters.AddWithValue("$m", op.Method);
           ins.Parameters.AddWithValue("$p", op.Path);
           ins.Parameters.AddWithValue("$b", op.JsonBody);
-          ins.Parameters.AddWithValue("$l", op.Label);
+          ins.Parameters.AddWithValue("$l", op.Label.Replace("|", " ", StringComparison.Ordinal) + "|" + op.Detail?.Replace("|", " ", StringComparison.Ordinal));
+          ins.Parameters.AddWithValue("$am", op.Amount?.ToString(CultureInfo.InvariantCulture) ?? (object)DBNull.Value);
           ins.Parameters.AddWithValue("$c", op.CreatedUtc.ToUniversalTime().ToString("O", CultureInfo.InvariantCulture));
           ins.Parameters.AddWithValue("$a", op.Attempts);
           ins.Parameters.AddWithValue("$e", op.LastError is null ? DBNull.Value : (op.LastError.Length <= 500 ? op.LastError : op.LastError[..500]));
