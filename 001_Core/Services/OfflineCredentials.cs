@@ -6,9 +6,9 @@ using SELNONOR.Desktop.Core.Models;
 namespace SELNONOR.Desktop.Core.Services;
 
 /// <summary>
-/// Offline sign-in (skill §10). The first successful online sign-in caches a
+/// Offline sign-in. The first successful online sign-in caches a
 /// PBKDF2 password verifier plus the session (DPAPI-protected, CurrentUser
-/// scope — skill §10). Offline login is allowed only inside the configured
+/// scope). Offline login is allowed only inside the configured
 /// valid period measured from that online sign-in.
 /// </summary>
 public sealed class OfflineCredentials
@@ -34,13 +34,13 @@ public sealed class OfflineCredentials
     /// <summary>One PIN-eligible account: who, and whether its PIN may be used now.</summary>
     public sealed record PinUser(string UserKey, string DisplayName, bool Blocked, bool Expired)
     {
-        /// <summary>Avatar initial on the quick sign-in screen (skill §10.2).</summary>
+        /// <summary>Avatar initial on the quick sign-in screen.</summary>
         public string Initial => string.IsNullOrWhiteSpace(DisplayName)
             ? "?"
             : DisplayName.Trim()[..1].ToUpperInvariant();
     }
 
-    /// <summary>Every account that has a PIN, ordered by name (quick sign-in, skill §10.2).</summary>
+    /// <summary>Every account that has a PIN, ordered by name (quick sign-in).</summary>
     public IReadOnlyList<PinUser> ListPinUsers()
     {
         try
@@ -72,7 +72,7 @@ public sealed class OfflineCredentials
     public sealed record PinResult(LoginResponse? Session, int RemainingTries, bool Blocked, bool Expired);
 
     /// <summary>
-    /// PIN sign-in (skill §10.2): the PIN is verified against its stored hash.
+    /// PIN sign-in: the PIN is verified against its stored hash.
     /// Failures are counted per account; the third refuses the PIN, and only an
     /// online sign-in (re-provisioning) clears the block.
     /// </summary>
@@ -148,7 +148,7 @@ public sealed class OfflineCredentials
         return Json.Read<LoginResponse>(Encoding.UTF8.GetString(bytes));
     }
 
-    /// <summary>Result of a remembered-password sign-in attempt (skill §10.1).</summary>
+    /// <summary>Result of a remembered-password sign-in attempt.</summary>
     public sealed record PasswordResult(LoginResponse? Session, bool Known, bool Expired);
 
     /// <summary>
@@ -241,7 +241,7 @@ public sealed class OfflineCredentials
         catch { return false; }
     }
 
-    /// <summary>True when this account can use the quick PIN sign-in (skill §10.2 opcional).</summary>
+    /// <summary>True when this account can use the quick PIN sign-in.</summary>
     public bool HasPin(string userName)
     {
         try
@@ -258,8 +258,8 @@ public sealed class OfflineCredentials
     }
 
     /// <summary>
-    /// Sets or replaces the PIN using the same PBKDF2 derivation the password uses
-    /// (skill §10.2: "al mismo verificador PBKDF2"). The account needs a cached
+    /// Sets or replaces the PIN using the same PBKDF2 derivation the password uses.
+    /// The account needs a cached
     /// record — i.e. at least one online sign-in happened before.
     /// </summary>
     public bool SetPin(string userName, string pin)

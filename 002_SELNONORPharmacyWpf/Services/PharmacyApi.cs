@@ -7,7 +7,7 @@ using SELNONOR.Pharmacy.Wpf.Models;
 namespace SELNONOR.Pharmacy.Wpf.Services;
 
 /// <summary>
-/// Appels API pharmacie avec repli sur le cache local (ADR 0036).
+/// Appels API pharmacie avec repli sur le cache local.
 /// Chaque lecture réussie rafraîchit le cache ; sur erreur réseau, on
 /// resert le dernier cache connu avec un drapeau <see cref="ApiResult{T}.FromCache"/>.
 /// </summary>
