@@ -8,7 +8,7 @@ namespace SELNONOR.Pharmacy.Wpf.ViewModels;
 
 public sealed class ShellViewModel : ObservableObject
 {
-    private readonly AppServices _s;
+    private readonly AppServices _services;
     private object? _currentView;
     private bool _isOnline;
     private string _officineName = "";
@@ -20,17 +20,17 @@ public sealed class ShellViewModel : ObservableObject
 
     public ShellViewModel(AppServices services)
     {
-        _s = services;
-        DisplayName = _s.Session.DisplayName;
-        TenantCode = _s.Session.TenantCode;
-        ApplyOfficine(_s.Api.LoadOfficine());
+        _services = services;
+        DisplayName = _services.Session.DisplayName;
+        TenantCode = _services.Session.TenantCode;
+        ApplyOfficine(_services.Api.LoadOfficine());
         _ = RefreshOfficineAsync();
-        IsOfflineSession = _s.Auth.IsOfflineSession;
-        CanSell = _s.Session.Has("pharmacy.sales.create");
+        IsOfflineSession = _services.Auth.IsOfflineSession;
+        CanSell = _services.Session.Has("pharmacy.sales.create");
         NavigateCommand = new RelayCommand(key => Navigate(key as string));
         LogoutCommand = new RelayCommand(_ => Logout());
         OpenWebCommand = new RelayCommand(_ => OpenWeb());
-        _s.Sync.Changed += OnSyncChanged;
+        _services.Sync.Changed += OnSyncChanged;
         UpdateConnectionState();
         Navigate(CanSell ? "counter" : "dashboard");
     }
@@ -49,10 +49,10 @@ public sealed class ShellViewModel : ObservableObject
     private void ApplyOfficine(Models.OfficineInfo? info)
     {
         OfficineName = info?.DisplayName ?? "Officine " + TenantCode;
-        _s.Printer.OfficineHeader = info?.ReceiptHeader();
+        _services.Printer.OfficineHeader = info?.ReceiptHeader();
     }
 
-    private async Task RefreshOfficineAsync() => ApplyOfficine(await _s.Api.RefreshOfficineAsync(default));
+    private async Task RefreshOfficineAsync() => ApplyOfficine(await _services.Api.RefreshOfficineAsync(default));
     public bool IsOfflineSession { get; }
     public bool CanSell { get; }
 
@@ -116,21 +116,21 @@ public sealed class ShellViewModel : ObservableObject
 
     private void UpdateConnectionState()
     {
-        IsOnline = _s.Sync.IsOnline;
-        ConnectionText = _s.Sync.State switch
+        IsOnline = _services.Sync.IsOnline;
+        ConnectionText = _services.Sync.State switch
         {
             ConnectionState.Online => "En ligne",
             ConnectionState.ServerDown => "Serveur Pharméo indisponible, la vente continue",
             ConnectionState.NoInternet => "Pas d'Internet, la vente continue",
             _ => "Connexion…",
         };
-        StaleText = _s.Sync.HasStalePending
+        StaleText = _services.Sync.HasStalePending
             ? "Des ventes attendent depuis plus de 24\u00A0h. Connectez ce poste à Internet aujourd'hui."
             : "";
-        LastSyncText = _s.Sync.LastSyncUtc is DateTime at
+        LastSyncText = _services.Sync.LastSyncUtc is DateTime at
             ? $"Dernier envoi\u00A0: {at.ToLocalTime():HH:mm}"
             : "Dernier envoi\u00A0: pas encore";
-        var pending = _s.Sync.PendingCount;
+        var pending = _services.Sync.PendingCount;
         PendingText = pending switch
         {
             0 => "",
@@ -149,17 +149,17 @@ public sealed class ShellViewModel : ObservableObject
             return;
         if (key == "counter" && !CanSell)
         {
-            _s.Toast.Error("Vous n'avez pas le droit d'encaisser des ventes.");
+            _services.Toast.Error("Vous n'avez pas le droit d'encaisser des ventes.");
             return;
         }
         object view = key switch
         {
-            "counter" => new CounterViewModel(_s.Api, _s.Counter, _s.Sync, _s.Toast, _s.Printer, _s.Session),
-            "journal" => new SalesJournalViewModel(_s.Journal, _s.Printer, _s.Session, _s.Toast, OpenRefund),
-            "medications" => new MedicationsViewModel(_s.Api, _s.Toast),
-            "expiry" => new ExpiryViewModel(_s.Api, _s.Toast),
-            "sync" => new SyncViewModel(_s.Outbox, _s.Sync, _s.Device, _s.Tickets, _s.Db, _s.Api, _s.Toast, _s.Config),
-            _ => new DashboardViewModel(_s.Session, _s.Api, _s.Toast),
+            "counter" => new CounterViewModel(_services.Api, _services.Counter, _services.Sync, _services.Toast, _services.Printer, _services.Session),
+            "journal" => new SalesJournalViewModel(_services.Journal, _services.Printer, _services.Session, _services.Toast, OpenRefund),
+            "medications" => new MedicationsViewModel(_services.Api, _services.Toast),
+            "expiry" => new ExpiryViewModel(_services.Api, _services.Toast),
+            "sync" => new SyncViewModel(_services.Outbox, _services.Sync, _services.Device, _services.Tickets, _services.Db, _services.Api, _services.Toast, _services.Config),
+            _ => new DashboardViewModel(_services.Session, _services.Api, _services.Toast),
         };
         CurrentView = view;
         CurrentKey = key is "counter" or "journal" or "medications" or "expiry" or "sync" ? key : "dashboard";
@@ -168,8 +168,8 @@ public sealed class ShellViewModel : ObservableObject
 
     private void OpenRefund(string? localSaleId)
     {
-        var service = new RefundService(_s.Db, _s.Api, _s.Tickets, _s.Sync);
-        CurrentView = new RefundViewModel(service, _s.Journal, _s.Printer, _s.Session, _s.Toast,
+        var service = new RefundService(_services.Db, _services.Api, _services.Tickets, _services.Sync);
+        CurrentView = new RefundViewModel(service, _services.Journal, _services.Printer, _services.Session, _services.Toast,
             () => Navigate("journal"), localSaleId);
         CurrentKey = "refund";
         UpdateConnectionState();
@@ -177,36 +177,36 @@ public sealed class ShellViewModel : ObservableObject
 
     private void Logout(bool automatic = false)
     {
-        var pending = _s.Sync.PendingCount;
+        var pending = _services.Sync.PendingCount;
         if (pending > 0 && !automatic)
         {
-            _s.Toast.Info(pending == 1
+            _services.Toast.Info(pending == 1
                 ? "1 vente n'est pas encore envoyée. Elle reste sur ce poste et partira avec le prochain vendeur connecté."
                 : $"{pending} ventes ne sont pas encore envoyées. Elles restent sur ce poste et partiront avec le prochain vendeur connecté.");
         }
-        _s.Sync.Changed -= OnSyncChanged;
-        _s.Auth.Logout();
+        _services.Sync.Changed -= OnSyncChanged;
+        _services.Auth.Logout();
         LoggedOut?.Invoke();
     }
 
     /// <summary>Verrouillage après inactivité : retour à l'écran de connexion.</summary>
     public void AutoLock()
     {
-        _s.Toast.Info("Poste verrouillé après inactivité.");
+        _services.Toast.Info("Poste verrouillé après inactivité.");
         Logout(automatic: true);
     }
 
-    public int AutoLockMinutes => _s.Settings.AutoLockMinutes;
+    public int AutoLockMinutes => _services.Settings.AutoLockMinutes;
 
     private void OpenWeb()
     {
         try
         {
-            Process.Start(new ProcessStartInfo(_s.Config.ApiBaseUrl) { UseShellExecute = true });
+            Process.Start(new ProcessStartInfo(_services.Config.ApiBaseUrl) { UseShellExecute = true });
         }
         catch (Exception)
         {
-            _s.Toast.Error("Impossible d'ouvrir le navigateur. Adresse de l'application web\u00A0: " + _s.Config.ApiBaseUrl);
+            _services.Toast.Error("Impossible d'ouvrir le navigateur. Adresse de l'application web\u00A0: " + _services.Config.ApiBaseUrl);
         }
     }
 }
