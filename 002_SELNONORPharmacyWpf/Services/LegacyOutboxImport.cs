@@ -55,9 +55,9 @@ public static class LegacyOutboxImport
           ins.ExecuteNonQuery();
         }
       });
-      var baculum = file + ".importe";
-      if (File.Exists(baculum)) baculum = file + $".importe-{DateTime.Now:yyyyMMddHHmmss}";
-      File.Move(file, baculum);
+      var target = file + ".importe";
+      if (File.Exists(target)) target = file + $".importe-{DateTime.Now:yyyyMMddHHmmss}";
+      File.Move(file, target);
     }
     catch
     {

@@ -111,14 +111,14 @@ public sealed class ReceiptPrinter
             string docName = "Avoir " + note.CreditNoteNumber;
             if (UsesEscPos)
             {
-                int ecw = Math.Clamp(_settings.Columns, 24, 64);
-                byte[] bytes = BuildLines(ComposeCreditNote(note, ecw), openDrawer && _settings.OpenDrawer);
+                int w = Math.Clamp(_settings.Columns, 24, 64);
+                byte[] bytes = BuildLines(ComposeCreditNote(note, w), openDrawer && _settings.OpenDrawer);
                 RawPrinter.Send(_settings.Name!, docName, bytes);
             }
             else
             {
-                int ww = Math.Clamp(_settings.WindowsColumns, 24, 64);
-                WindowsPrintLines(ComposeCreditNote(note, ww), ww, docName);
+                int w = Math.Clamp(_settings.WindowsColumns, 24, 64);
+                WindowsPrintLines(ComposeCreditNote(note, w), w, docName);
             }
             return null;
         }

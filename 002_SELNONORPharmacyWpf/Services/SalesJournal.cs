@@ -121,8 +121,8 @@ public sealed class SalesJournal
         {
             var line = row.Lines.FirstOrDefault(l => l.MedicationId == unit.MedicationId);
             if (line is null) continue;                       // not on the ticket
-            var perUnits = Math.Max(1, line.UnitsPerQuantity);
-            value += unit.Quantity * (line.UnitPriceTtc / perUnits);
+            var unitsPerQuantity = Math.Max(1, line.UnitsPerQuantity);
+            value += unit.Quantity * (line.UnitPriceTtc / unitsPerQuantity);
         }
         return Math.Min(row.Total, decimal.Round(value, 0, MidpointRounding.AwayFromZero));
     }

@@ -92,7 +92,7 @@ public sealed class CounterViewModel : ObservableObject
         });
         DecreaseCommand = new RelayCommand(param =>
         {
-            if (param is CounterCartLine line) ChangeOrRemove(line);
+            if (param is CounterCartLine line) DecreaseOrRemove(line);
         });
         RemoveCommand = new RelayCommand(param =>
         {
@@ -540,7 +540,7 @@ public sealed class CounterViewModel : ObservableObject
         RefreshTotals();
     }
 
-    private void ChangeOrRemove(CounterCartLine line)
+    private void DecreaseOrRemove(CounterCartLine line)
     {
         if (line.Quantity <= 1) Cart.Remove(line);
         else

@@ -563,13 +563,13 @@ public sealed class RefundViewModel : ObservableObject
         }
 
         _preview = p;
-        var capacity = row.Lines
+        var unitsPerQuantity = row.Lines
             .GroupBy(l => l.MedicationId)
             .ToDictionary(g => g.Key, g => g.Max(l => Math.Max(1, l.UnitsPerQuantity)));
         foreach (var line in p.Lines)
         {
-            var available = capacity.TryGetValue(line.MedicationId, out var c) ? c : 1;
-            Lines.Add(new ReturnLineViewModel(line, available, OnQuantityChanged));
+            var units = unitsPerQuantity.TryGetValue(line.MedicationId, out var u) ? u : 1;
+            Lines.Add(new ReturnLineViewModel(line, units, OnQuantityChanged));
         }
 
         foreach (var method in RefundService.MethodsFor(p))
