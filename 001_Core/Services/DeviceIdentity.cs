@@ -22,7 +22,7 @@ public sealed class DeviceIdentity
             id = Set(DeviceIdKey, Guid.NewGuid().ToString("N"));
         }
         DeviceId = id;
-        TerminalId = Guid.TryParse(Get(TerminalKey), out var t) ? t : (Guid?)null;
+        TerminalId = Guid.TryParse(Get(TerminalKey), out var t) ? t : null;
     }
 
     public string DeviceId { get; }
