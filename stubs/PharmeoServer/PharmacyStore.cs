@@ -40,7 +40,7 @@ public sealed class PharmacyStore
             if (user is null || user.Password != body.Password
                 || !string.Equals(Data.TenantCode, body.TenantCode?.Trim(), StringComparison.OrdinalIgnoreCase))
             {
-                throw new ApiException(401, "Identifiant, mot de passe ou code officine incorrect.");
+                throw new ApiException(StatusCodes.Status401Unauthorized, "Identifiant, mot de passe ou code officine incorrect.");
             }
             return Issue(user);
         }
@@ -52,7 +52,7 @@ public sealed class PharmacyStore
         {
             if (refreshToken is null || !_refresh.Remove(refreshToken, out var user))
             {
-                throw new ApiException(401, "Session expirée\u00A0: reconnectez-vous avec votre mot de passe.");
+                throw new ApiException(StatusCodes.Status401Unauthorized, "Session expirée\u00A0: reconnectez-vous avec votre mot de passe.");
             }
             return Issue(user);
         }
@@ -348,7 +348,7 @@ public sealed class PharmacyStore
         : "Completed";
 
     private Sale FindSale(Guid id) =>
-        _sales.FirstOrDefault(s => s.Id == id) ?? throw new ApiException(404, "Vente introuvable sur le serveur.");
+        _sales.FirstOrDefault(s => s.Id == id) ?? throw new ApiException(StatusCodes.Status404NotFound, "Vente introuvable sur le serveur.");
 
     private Patient FindPatient(Guid id)
     {
@@ -389,7 +389,7 @@ public sealed class PharmacyStore
     private static string Money(decimal value) =>
         value.ToString("N0", CultureInfo.InvariantCulture).Replace(",", "\u00A0") + "\u00A0F CFA";
 
-    private static ApiException Bad(string message) => new(400, message);
+    private static ApiException Bad(string message) => new(StatusCodes.Status400BadRequest, message);
 
     private static void Require(bool ok, string message)
     {
