@@ -117,7 +117,7 @@ public sealed class CounterService
       var op = new OutboxOperation
       {
         Method = "POST",
-        Path = "api/pharmacy/sales",
+        Path = PharmacyApi.SalesPath,
         JsonBody = JsonSerializer.Serialize(new
         {
           customerId = amo?.CustomerId ?? customerId,

@@ -162,7 +162,7 @@ public sealed class SyncService
     /// </summary>
     private async Task<ReplayResult> ReplayOneAsync(OutboxOperation op, CancellationToken ct)
     {
-        if (!string.Equals(op.Path, "api/pharmacy/sales", StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(op.Path, PharmacyApi.SalesPath, StringComparison.OrdinalIgnoreCase))
             return await _api.ReplayAsync(op, ct);
 
         var (result, created) = await _api.ReplaySaleAsync(op, ct);

@@ -42,7 +42,7 @@ public sealed class RefundViewModel : ObservableObject
         _toast = toast;
         _back = back;
 
-        CanRefund = session.Has("pharmacy.sales.refund");
+        CanRefund = session.Has(RefundService.Permission);
         Sales = new ObservableCollection<LocalSaleRow>();
         Lines = new ObservableCollection<ReturnLineViewModel>();
         Methods = new ObservableCollection<RefundMethodOption>();

@@ -38,7 +38,7 @@ public sealed class SalesJournalViewModel : ObservableObject
     public RelayCommand RefundCommand { get; }
 
     /// <summary>Le droit retour vient de la session de l'utilisateur.</summary>
-    public bool CanRefund => _session.Has("pharmacy.sales.refund");
+    public bool CanRefund => _session.Has(RefundService.Permission);
 
     public LocalSaleRow? Selected
     {
