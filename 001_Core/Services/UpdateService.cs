@@ -7,7 +7,7 @@ namespace SELNONOR.Desktop.Core.Services;
 /// <para>
 /// Un poste SELNONOR est installé hors ligne, sans magasin d'applications : il ne
 /// recevrait jamais les corrections de sécurité sans mécanisme intégré. Au démarrage,
-/// l'application interroge le flux configuré dans config.json (UpdateFeedUrl) ; si
+/// l'application interroge le flux configuré dans appsettings.json (UpdateFeedUrl) ; si
 /// une version plus récente existe, elle la télécharge en arrière-plan puis
 /// l'installe à la prochaine fermeture — la caisse n'est jamais coupée en pleine vente.
 /// </para>

@@ -39,7 +39,7 @@ public sealed class ReceiptPrinter
 
     /// <summary>
     /// En-tête déclaré par la fiche officine
-    /// (<c>OfficineProfile.TicketHeaderLines</c>). Il s'impose au-dessus de
+    /// (<c>OfficineInfo.ReceiptHeader()</c>). Il s'impose au-dessus de
     /// l'en-tête local quand celui-ci n'est que le modèle d'installation
     /// (Pharmacie / Adresse de l'officine / Tel. à renseigner).
     /// </summary>
