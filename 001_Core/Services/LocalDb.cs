@@ -45,7 +45,15 @@ public sealed class LocalDb : IDisposable
         }
 
         _cn = Open(FilePath);
-        Migrate();
+        try
+        {
+            Migrate();
+        }
+        catch
+        {
+            _cn.Dispose();
+            throw;
+        }
     }
 
     public string DataDirectory { get; }
