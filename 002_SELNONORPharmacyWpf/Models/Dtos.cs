@@ -100,7 +100,7 @@ public sealed class MedicationItem
     public bool HasNextLot => NextLotText.Length > 0;
 
     /// <summary>Counter price, tax-included, rounded to a whole unit.</summary>
-    public decimal PriceTtc => decimal.Round(SellPrice * (1m + VatRate), 0);
+    public decimal PriceTtc => decimal.Round(SellPrice * (1m + VatRate), 0, MidpointRounding.AwayFromZero);
 
     [JsonIgnore]
     public string PriceText => Services.Money.WithUnit(PriceTtc);

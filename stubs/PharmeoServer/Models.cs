@@ -51,7 +51,7 @@ public sealed record Medication(
     public int OnHand => Lots.Sum(l => l.Quantity);
 
     /// <summary>Counter price of one unit, rounded as the program's MedicationItem.PriceTtc does.</summary>
-    public decimal PriceTtc => decimal.Round(SellPrice * (1m + VatRate), 0);
+    public decimal PriceTtc => decimal.Round(SellPrice * (1m + VatRate), 0, MidpointRounding.AwayFromZero);
 
     public string Label => string.IsNullOrWhiteSpace(Dosage) ? CommercialName : $"{CommercialName} {Dosage}";
 
