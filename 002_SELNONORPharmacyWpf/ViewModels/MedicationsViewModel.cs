@@ -28,20 +28,17 @@ public sealed class MedicationsViewModel : ObservableObject
         Items = new ObservableCollection<MedicationItem>();
         SearchCommand = new RelayCommand(_ =>
         {
-            _page = 1;
-            return LoadAsync(true);
+            return LoadAsync(1, true);
         });
         NextCommand = new RelayCommand(_ =>
         {
-            _page++;
-            return LoadAsync(false);
+            return LoadAsync(_page + 1, false);
         }, _ => HasNext);
         PrevCommand = new RelayCommand(_ =>
         {
-            if (_page > 1) _page--;
-            return LoadAsync(false);
+            return LoadAsync(Math.Max(1, _page - 1), false);
         }, _ => HasPrevious);
-        _ = LoadAsync(false);
+        _ = LoadAsync(_page, false);
     }
 
     public ObservableCollection<MedicationItem> Items { get; }
@@ -86,13 +83,13 @@ public sealed class MedicationsViewModel : ObservableObject
         private set => SetProperty(ref _status, value);
     }
 
-    private async Task LoadAsync(bool announce)
+    private async Task LoadAsync(int page, bool announce)
     {
         Busy = true;
         Error = null;
         OfflineNote = null;
 
-        var result = await _api.GetMedicationsAsync(Search, _page, PageSize);
+        var result = await _api.GetMedicationsAsync(Search, page, PageSize);
         if (!result.Ok)
         {
             Error = result.Error;
@@ -106,6 +103,8 @@ public sealed class MedicationsViewModel : ObservableObject
                 : null;
             Items.Clear();
             foreach (var item in data.Items) Items.Add(item);
+            // The page moves only once it has loaded: a failed load leaves the shown page current.
+            _page = page;
             _totalPages = data.TotalPages;
             _totalCount = data.TotalCount;
             Status = _totalCount == 0
