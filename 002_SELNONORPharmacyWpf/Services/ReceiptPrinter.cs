@@ -407,10 +407,11 @@ public sealed class ReceiptPrinter
         // caractère, bornées à la zone imprimable.
         double blockWidth = Math.Min(dialog.PrintableAreaWidth - 24, w * 11.0 * 0.56 + 4);
         var section = new Section { TextAlignment = TextAlignment.Left };
-        var block = new BlockUIContainer();
-        var panel = new StackPanel { Width = blockWidth, HorizontalAlignment = HorizontalAlignment.Left };
         foreach (ReceiptLine line in content)
         {
+            // Un bloc par ligne : le document se coupe entre deux lignes quand le ticket dépasse une page.
+            var panel = new StackPanel { Width = blockWidth, HorizontalAlignment = HorizontalAlignment.Left };
+            section.Blocks.Add(new BlockUIContainer(panel) { Margin = new Thickness(0) });
             if (line.Barcode is { Length: > 0 } code)
             {
                 // Code-barres dessiné en vecteurs, sans dépendre d'une
@@ -434,8 +435,6 @@ public sealed class ReceiptPrinter
                 TextWrapping = TextWrapping.NoWrap,
             });
         }
-        block.Child = panel;
-        section.Blocks.Add(block);
         doc.Blocks.Add(section);
         dialog.PrintDocument(((IDocumentPaginatorSource)doc).DocumentPaginator, docName);
     }
